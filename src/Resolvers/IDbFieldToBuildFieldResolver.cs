@@ -1,0 +1,7 @@
+namespace IxvoLio.Abp.RepoDb.Resolvers
+{
+    public interface IDbFieldToBuildFieldResolver
+    {
+        string Resolve(DbField field);
+    }
+}
