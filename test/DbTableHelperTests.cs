@@ -72,9 +72,11 @@ public class DbTableHelperTests : IClassFixture<ApplicationFixture>, IDisposable
             new DbField { Name = "Id", SqlDbType = SqlDbType.BigInt, IsPrimary = true },
             new DbField { Name = "Code", SqlDbType = SqlDbType.VarChar, Size = 32, IsIndex = true },
             new DbField { Name = "Remark", SqlDbType = SqlDbType.NVarChar, IsNullable = true, IsIndex = true },
+            new DbField { Name = "Rate", SqlDbType = SqlDbType.Real },
+            new DbField { Name = "Total", SqlDbType = SqlDbType.Float },
         ]);
 
-        Assert.Equal(["TENANTID int(11)", "ID bigint(20)", "CODE varchar(32)", "REMARK varchar(255)"], await ColumnsAsync(table));
+        Assert.Equal(["TENANTID int(11)", "ID bigint(20)", "CODE varchar(32)", "REMARK varchar(255)", "RATE float", "TOTAL double"], await ColumnsAsync(table));
         Assert.Equal(["INDEX_Code:CODE", "INDEX_Remark:REMARK", "PRIMARY:TENANTID", "PRIMARY:ID"], await QueryAsync(
             "SELECT CONCAT(INDEX_NAME, ':', COLUMN_NAME) FROM information_schema.STATISTICS WHERE TABLE_SCHEMA = DATABASE() AND TABLE_NAME = @table ORDER BY INDEX_NAME, SEQ_IN_INDEX", table));
     }
@@ -110,7 +112,7 @@ public class DbTableHelperTests : IClassFixture<ApplicationFixture>, IDisposable
     [InlineData(SqlDbType.Int, null, false, "int(11)")]
     [InlineData(SqlDbType.TinyInt, 0, false, "tinyint(4) UNSIGNED")]
     [InlineData(SqlDbType.BigInt, null, false, "bigint")]
-    [InlineData(SqlDbType.Float, null, false, "float")]
+    [InlineData(SqlDbType.Float, null, false, "double")]
     [InlineData(SqlDbType.Date, null, false, "date")]
     [InlineData(SqlDbType.DateTime2, null, false, "datetime(6)")]
     [InlineData(SqlDbType.Bit, null, false, "bit(1)")]
@@ -129,7 +131,7 @@ public class DbTableHelperTests : IClassFixture<ApplicationFixture>, IDisposable
     [InlineData(SqlDbType.NChar, 10, false, "char(10)")]
     [InlineData(SqlDbType.UniqueIdentifier, null, false, "char(36)")]
     [InlineData(SqlDbType.Xml, null, false, "mediumtext")]
-    [InlineData(SqlDbType.Structured, null, false, "varchar")]
+    [InlineData(SqlDbType.Structured, null, false, "varchar(255)")]
     public void Resolve_gives_the_column_type_of_each_kind_of_field(SqlDbType type, int? size, bool isPrimary, string expected)
     {
         var sql = _resolver.Resolve(new DbField { Name = "f", SqlDbType = type, Size = size, Scale = 4, IsPrimary = isPrimary });

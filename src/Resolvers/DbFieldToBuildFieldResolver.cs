@@ -55,10 +55,13 @@ namespace IxvoLio.Abp.RepoDb.Resolvers
                 case SqlDbType.BigInt:
                     return fieldType.ToString().ToLower();
                 case SqlDbType.SmallInt:
-                case SqlDbType.Float:
                 case SqlDbType.Timestamp:
 
                     return fieldType.ToString().ToLower();
+                case SqlDbType.Float:
+                    return "double";
+                case SqlDbType.Real:
+                    return "float";
                 //日期类型
                 case SqlDbType.Date:
                 case SqlDbType.Time:
@@ -169,7 +172,7 @@ namespace IxvoLio.Abp.RepoDb.Resolvers
                 case SqlDbType.Xml:
                     return $"mediumtext";
                 default:
-                    return "varchar";
+                    return $"varchar({size})";
             }
         }
     }
