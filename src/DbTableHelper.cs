@@ -34,12 +34,12 @@ public class DbTableHelper : IDbTableHelper, ITransientDependency
             var databaseFields = await DbHelperMapper.Get(connection).GetFieldsAsync(connection,tableName,transaction,cancellationToken).ConfigureAwait(false);
            // Names are compared upper-cased, so a field that differs from a table column only in
            // letter case counts as present and is not added.
-           var exitDbFields = databaseFields.Select(p=>p.Name.ToUpper()).ToArray();
+           var existDbFields = databaseFields.Select(p=>p.Name.ToUpper()).ToArray();
            var  list = new List<string>();
            foreach (var field in fields)
            {
                
-               if(!exitDbFields.Contains(field.Name.ToUpper()))
+               if(!existDbFields.Contains(field.Name.ToUpper()))
                    list.Add(" ADD COLUMN "+_resolver.Resolve(field));
            }
 
