@@ -90,7 +90,7 @@ public class DbTableHelper : IDbTableHelper, ITransientDependency
             sql.AppendLine(") engine=innoDB default charset=utf8mb4;");
         }
        
-        _logger.LogInformation("【构建表】"+sql?.ToString());
+        _logger.LogInformation("【构建表】"+sql.ToString());
         // Returns the value ExecuteNonQueryAsync reports for the statement.
         return await connection.ExecuteNonQueryAsync(sql.ToString(), transaction: transaction, cancellationToken: cancellationToken)
             .ConfigureAwait(false);

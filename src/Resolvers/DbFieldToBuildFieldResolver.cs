@@ -71,7 +71,7 @@ namespace IxvoLio.Abp.RepoDb.Resolvers
                 case SqlDbType.DateTime2:
                 case SqlDbType.DateTimeOffset:
                     //mysql最大只支持6位., MySql8 默认为DATETIME(0), 未设置精度会导致只能存到秒，毫秒数会导致存储报错，所以统一设为6
-                    return $"datetime(6)" ;
+                    return "datetime(6)" ;
                 //逻辑类型
                 case SqlDbType.Bit:
                     return "bit(1)";
@@ -108,15 +108,15 @@ namespace IxvoLio.Abp.RepoDb.Resolvers
                     }
                     else if (size <= 255)
                     {
-                        return $"tinyblob";
+                        return "tinyblob";
                     }
                     else if (size <= 65535)
                     {
-                        return $"blob";
+                        return "blob";
                     }
                     else 
                     {
-                        return $"mediumblob";
+                        return "mediumblob";
                     }
                 //文本类型
                 
@@ -170,7 +170,7 @@ namespace IxvoLio.Abp.RepoDb.Resolvers
                     return "char(36)";
                 //xml类型
                 case SqlDbType.Xml:
-                    return $"mediumtext";
+                    return "mediumtext";
                 default:
                     return $"varchar({size})";
             }
